@@ -208,7 +208,7 @@ internal static class InterfaceUpdate {
         // active.
         var current = original.Contains("\"main\": \"interface-a/main.cjs\"") ? "interface-a"
             : original.Contains("\"main\": \"interface-b/main.cjs\"") ? "interface-b"
-            : (string)null;
+            : null;
 
         if (restore && current == null) {
             return "The original interface is already active.";
