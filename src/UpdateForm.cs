@@ -49,7 +49,7 @@ internal sealed class UpdateForm : Form {
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         // Row 5, the status area, takes all leftover height, while every other row sizes to its
         // content.
-        for (var row = 0; row < 7; row++) {
+        for (var row = 0; row < layout.RowCount; row++) {
             layout.RowStyles.Add(new RowStyle(row == 5 ? SizeType.Percent : SizeType.AutoSize, row == 5 ? 100f : 0f));
         }
         Controls.Add(layout);
