@@ -155,6 +155,6 @@ internal sealed class UpdateForm : Form {
         }
         // Raises a name-change accessibility event so assistive tools can pick up the new status
         // text.
-        AccessibilityNotifyClients(System.Windows.Forms.AccessibleEvents.NameChange, status.TabIndex);
+        AccessibilityNotifyClients(AccessibleEvents.NameChange, status.TabIndex);
     }
 }
