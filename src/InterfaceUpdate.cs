@@ -191,9 +191,9 @@ internal static class InterfaceUpdate {
     }
 
     /// <summary>
-    /// The app argument is the resources folder, and the slot folders are created inside it.
+    /// The slot folders are created inside the resources folder.
     /// </summary>
-    private static string Activate(string app, string package, bool restore) {
+    private static string Activate(string resources, string package, bool restore) {
         var original = Utf8.GetString(File.ReadAllBytes(package));
         // Both patched entries are mapped back to the root entry so one hash covers all three
         // states.
@@ -215,7 +215,7 @@ internal static class InterfaceUpdate {
         }
 
         // When the active slot already holds the bundled files, nothing is rewritten.
-        if (!restore && current != null && MatchesPayload(Path.Combine(app, current))) {
+        if (!restore && current != null && MatchesPayload(Path.Combine(resources, current))) {
             return "The desktop interface is up to date.";
         }
 
@@ -225,7 +225,7 @@ internal static class InterfaceUpdate {
             // untouched: "interface-a" leads to "interface-b", and null or "interface-b" leads to
             // "interface-a".
             var slot = current == "interface-a" ? "interface-b" : "interface-a";
-            var folder = Path.Combine(app, slot);
+            var folder = Path.Combine(resources, slot);
             CheckPath(folder);
             Directory.CreateDirectory(folder);
             foreach (var name in Files) {
